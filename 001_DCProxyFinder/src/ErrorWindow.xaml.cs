@@ -27,8 +27,7 @@ namespace DCProxyFinder
         {
             InitializeComponent();
             message = lbl_Message;
-            // The timeout value is only stored here; the timer interval in Window_Loaded is set on
-            // its own.
+            // The timeout value sets the timer interval in Window_Loaded.
             timeOut = timeout;
         }
 
@@ -40,9 +39,9 @@ namespace DCProxyFinder
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             DispatcherTimer timer = new DispatcherTimer();
-            // The notice closes itself after 3 seconds, which ends MainWindow's ShowDialog call
-            // for it.
-            timer.Interval = TimeSpan.FromSeconds(3);
+            // The notice closes itself after timeOut seconds, which ends MainWindow's ShowDialog
+            // call for it.
+            timer.Interval = TimeSpan.FromSeconds(timeOut);
             timer.Tick += TimerTick;
             timer.Start();
 
@@ -64,7 +63,7 @@ namespace DCProxyFinder
         }
 
         /// <summary>
-        /// Notification closing after 3 seconds - error
+        /// Notification closing after timeOut seconds - error
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>

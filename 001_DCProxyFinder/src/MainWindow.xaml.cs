@@ -127,6 +127,7 @@ namespace DCProxyFinder
         {
             // This runs before gv_ProxyList is read below.
             Global_Data.Initialize();
+            CheckRebradingStatus();
             var screenWidth = SystemParameters.PrimaryScreenWidth;
             var screenHeight = SystemParameters.PrimaryScreenHeight;
             var windowWidth = this.Width;
@@ -224,6 +225,7 @@ namespace DCProxyFinder
                 {
                     txt_Error_Block.Text = "Enter a valid Port number!";
                     txt_Error_Block.Visibility = Visibility.Visible;
+                    errorGrid.Visibility = Visibility.Visible;
                     return;
                 }
 
@@ -286,6 +288,7 @@ namespace DCProxyFinder
                     errorWindow.ShowDialog();
                     txt_Error_Block.Text = lbl_ErrorMessage;
                     txt_Error_Block.Visibility = Visibility.Visible;
+                    errorGrid.Visibility = Visibility.Visible;
                     txt_Error_Block.HorizontalAlignment = HorizontalAlignment.Center;
                     txt_Error_Block.VerticalAlignment = VerticalAlignment.Center;
                     Global_Data.gv_WindowCount++;

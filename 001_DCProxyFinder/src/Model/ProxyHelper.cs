@@ -224,16 +224,16 @@ namespace DCProxyFinder.Model
                             if (prroxyval != "")
                             {
                                 pd = new ProxyDetails();
-                                // The default port is 80 for values containing "http" and 443
-                                // otherwise.
+                                // The default port is 443 for values containing "https", 80
+                                // for those containing "http" and 443 otherwise.
                                 int default_port = 443;
-                                if (prroxyval.ToString().ToLower().Contains("http"))
-                                {
-                                    default_port = 80;
-                                }
-                                else if (prroxyval.ToString().ToLower().Contains("https"))
+                                if (prroxyval.ToString().ToLower().Contains("https"))
                                 {
                                     default_port = 443;
+                                }
+                                else if (prroxyval.ToString().ToLower().Contains("http"))
+                                {
+                                    default_port = 80;
                                 }
                                 string[] server_details = prroxyval.ToString().ToLower().Replace("https://", "").Replace("http://", "").Replace("/", "").Split(':');
                                 if (server_details.Length == 2)
@@ -266,12 +266,13 @@ namespace DCProxyFinder.Model
         public static ProxyDetails CheckAutoGlobalProxyForRequest(Uri resource)
         {
             ProxyDetails pd = null;
-            WebProxy aysAutoProxy = new WebProxy();
+            IWebProxy aysAutoProxy = WebRequest.GetSystemWebProxy();
             Uri tmpUri = aysAutoProxy.GetProxy(resource);
             // GetProxy returns the same Uri when no proxy applies, so a different Uri means a
             // proxy was found.
             if (tmpUri != resource)
             {
+                pd = new ProxyDetails();
                 pd.ProxyAddress = tmpUri.Host;
                 pd.Prot = tmpUri.Port;
 
