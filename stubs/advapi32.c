@@ -1,9 +1,10 @@
-/* Stand-in for Windows' advapi32.dll: the three token calls that ProxyHelper makes. A token holds
+/* Stand-in for Windows' advapi32.dll: the token and SID calls that ProxyHelper makes. A token holds
  * the user id of the calling process (a process handle from Mono names no process that this
  * library can look up); its user SID is the Unix user's, S-1-22-1-<uid>. CloseHandle, in the
  * kernel32 stand-in, frees a token. */
 #include <stdio.h>
 #include <stdlib.h>
+#include <string.h>
 #include <stdint.h>
 #include <unistd.h>
 
@@ -21,10 +22,6 @@ typedef struct {
 
 enum { TokenUser = 1 };
 
-/* The SID that GetTokenInformation points to lives here: its caller reads it after freeing both
- * its buffer and the token. */
-static SID token_sid;
-
 int OpenProcessToken(void *ProcessHandle, int32_t DesiredAccess, uid_t **TokenHandle)
 {
     uid_t *token = malloc(sizeof *token);
@@ -38,12 +35,14 @@ int OpenProcessToken(void *ProcessHandle, int32_t DesiredAccess, uid_t **TokenHa
 int GetTokenInformation(uid_t *hToken, int tokenInfoClass, TOKEN_USER *TokenInformation,
                         int tokenInfoLength, int *reqLength)
 {
-    *reqLength = sizeof(TOKEN_USER);
-    if (tokenInfoClass != TokenUser || tokenInfoLength < (int)sizeof(TOKEN_USER))
+    *reqLength = sizeof(TOKEN_USER) + sizeof(SID);
+    if (tokenInfoClass != TokenUser || tokenInfoLength < *reqLength)
         return 0;
+    /* As on Windows, the SID follows the TOKEN_USER in the caller's buffer. */
     SID sid = { 1, 2, { 0, 0, 0, 0, 0, 22 }, { 1, *hToken } };
-    token_sid = sid;
-    TokenInformation->Sid = &token_sid;
+    SID *in_buffer = (SID *)(TokenInformation + 1);
+    *in_buffer = sid;
+    TokenInformation->Sid = in_buffer;
     TokenInformation->Attributes = 0;
     return 1;
 }
@@ -60,5 +59,18 @@ int ConvertSidToStringSid(SID *pSID, char **pStringSid)
     for (int i = 0; i < pSID->SubAuthorityCount; i++)
         n += sprintf(text + n, "-%u", pSID->SubAuthority[i]);
     *pStringSid = text;
+    return 1;
+}
+
+int GetLengthSid(SID *pSid)
+{
+    return 8 + 4 * pSid->SubAuthorityCount;
+}
+
+int CopySid(int nDestinationSidLength, SID *pDestinationSid, SID *pSourceSid)
+{
+    if (nDestinationSidLength < GetLengthSid(pSourceSid))
+        return 0;
+    memcpy(pDestinationSid, pSourceSid, GetLengthSid(pSourceSid));
     return 1;
 }

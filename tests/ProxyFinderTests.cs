@@ -79,6 +79,7 @@ namespace Tests
         [InlineData(1, "system.proxy:3128", "system.proxy", 3128)]
         [InlineData(1, "http://system.proxy", "system.proxy", 80)]
         [InlineData(1, "https://system.proxy", "system.proxy", 443)]
+        [InlineData(1, "http=system.proxy:3128;https=secure.proxy:3129", "system.proxy", 3128)]
         [InlineData(0, "system.proxy:3128", null, 0)]
         public void SystemProxyIsTheSignedInUsersWhenEnabled(int enable, string server, string address, int port)
         {
@@ -111,7 +112,11 @@ namespace Tests
             Agent.Start(Server.Name);
             using (TinyProxy proxy = new TinyProxy())
             {
-                Assert.Equal("OK", ProxyHelper.CheckConnectivity(Proxy(proxy, "", "")));
+                // Each check releases its connection: a third one does not wait for the first two.
+                for (int check = 0; check < 3; check++)
+                {
+                    Assert.Equal("OK", ProxyHelper.CheckConnectivity(Proxy(proxy, "", "")));
+                }
             }
         }
 

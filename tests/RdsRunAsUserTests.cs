@@ -18,16 +18,19 @@ namespace Tests
         [InlineData("cmd.exe /C cleanmgr.exe /sagerun:1000", "someuser", "plain", "WORKGROUP", @"C:\Windows\sagerun", "X")]
         public void StartsTheCommandThroughCmdOrControl(string started, params string[] args)
         {
-            Assert.StartsWith(started + " (user ", Run(args));
+            (string output, int exitCode) = Run(args);
+            Assert.StartsWith(started + " (user ", output);
+            Assert.Equal(0, exitCode);
         }
 
         [Fact]
-        public void ThreeArgumentsStartNothing()
+        public void NothingStartsForThreeArgumentsOrAPasswordThatDoesNotDecrypt()
         {
-            Assert.Equal("", Run("someuser", EncryptedPassword, "WORKGROUP"));
+            Assert.Equal(("", 0), Run("someuser", EncryptedPassword, "WORKGROUP"));
+            Assert.Equal(("", 1), Run("someuser", "not-encrypted", "WORKGROUP", @"C:\Windows\System32\nslookup.exe"));
         }
 
-        static string Run(params string[] args)
+        static (string, int) Run(params string[] args)
         {
             string here = AppDomain.CurrentDomain.BaseDirectory;
             string stubs = Path.GetFullPath(Path.Combine(here, "../../../../stubs/bin"));
@@ -38,7 +41,7 @@ namespace Tests
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                return output;
+                return (output, process.ExitCode);
             }
         }
     }

@@ -71,6 +71,8 @@ namespace rdsrunasuser
       {
       if ((args.Length == 4) || (args.Length == 5))
       {
+        // A failure before the command starts leaves exit code 1.
+        Environment.ExitCode = 1;
         bool isEncryptPasswd = true;
         string subargs = "";
         string newArgs = "";
@@ -163,6 +165,7 @@ namespace rdsrunasuser
         }
 
         pSysCmd.Start();
+        Environment.ExitCode = 0;
         
         if (killProcessORNot) 
         {

@@ -122,6 +122,7 @@ namespace DCProxyFinder.Model
                 // unset and the next call retries the whole backup.
                 backup_Registry.SetValue("backupCompleted", "yes");
             }
+            backup_Registry.Close();
         }
 
         /// <summary>
@@ -250,7 +251,7 @@ namespace DCProxyFinder.Model
                 {
                     // CreateSubKey also opens the key if it already exists. The catch retries a
                     // plain open for the case where creation fails but the key is present.
-                    r_AgentRegistry.CreateSubKey("DCProxyDetails");
+                    r_AgentRegistry.CreateSubKey("DCProxyDetails").Close();
                     r_ProxyDetector = r_AgentRegistry.OpenSubKey("DCProxyDetails", true);
                 }
                 catch (Exception)

@@ -72,6 +72,12 @@ namespace DCProxyFinder.Model
         private static extern bool ConvertSidToStringSid(
             IntPtr pSID,
             [In, Out, MarshalAs(UnmanagedType.LPTStr)] ref string pStringSid);
+
+        [DllImport("advapi32")]
+        private static extern int GetLengthSid(IntPtr pSid);
+
+        [DllImport("advapi32", SetLastError = true)]
+        private static extern bool CopySid(int nDestinationSidLength, IntPtr pDestinationSid, IntPtr pSourceSid);
         #endregion
         /// <summary>
         /// Opens the token of the process handle with query access and reads its user SID. Returns
@@ -90,6 +96,7 @@ namespace DCProxyFinder.Model
                     WindowsIdentity ident = null;
                     ident = new WindowsIdentity(hToken);
                     success = ProcessTokenToSid(hToken, out SID);
+                    ident.Dispose();
                     CloseHandle(hToken);
                 }
                 return success;
@@ -101,7 +108,8 @@ namespace DCProxyFinder.Model
         }
         /// <summary>
         /// Reads TokenUser into a fixed 256-byte buffer. If the data needs more room,
-        /// GetTokenInformation fails and false is returned.
+        /// GetTokenInformation fails and false is returned. The SID lies in that buffer, so SID is
+        /// set to a copy, which the caller frees with Marshal.FreeHGlobal.
         /// </summary>
         private static bool ProcessTokenToSid(IntPtr token, out IntPtr SID)
         {
@@ -117,7 +125,9 @@ namespace DCProxyFinder.Model
                 if (success)
                 {
                     tokUser = (TOKEN_USER)Marshal.PtrToStructure(tu, typeof(TOKEN_USER));
-                    SID = tokUser.User.Sid;
+                    int sidLength = GetLengthSid(tokUser.User.Sid);
+                    SID = Marshal.AllocHGlobal(sidLength);
+                    CopySid(sidLength, SID, tokUser.User.Sid);
                 }
                 return success;
             }
@@ -144,6 +154,7 @@ namespace DCProxyFinder.Model
                 if (DumpUserInfo(p.Handle, out hToken))
                 {
                     ConvertSidToStringSid(hToken, ref SID);
+                    Marshal.FreeHGlobal(hToken);
                 }
                 return p.ProcessName;
             }
@@ -221,6 +232,13 @@ namespace DCProxyFinder.Model
                             {
                                 return null;
                             }
+                            // A list of proxies per protocol ("http=host:port;https=host:port")
+                            // gives the one for the server's protocol, or none.
+                            if (prroxyval.Contains("="))
+                            {
+                                string protocolEntry = Global_Data.gv_serverProtocol.Replace("://", "=");
+                                prroxyval = prroxyval.ToLower().Split(';').Where(a => a.StartsWith(protocolEntry)).Select(a => a.Substring(protocolEntry.Length)).FirstOrDefault() ?? "";
+                            }
                             if (prroxyval != "")
                             {
                                 pd = new ProxyDetails();
@@ -258,6 +276,13 @@ namespace DCProxyFinder.Model
                     catch (Exception)
                     {
                         return null;
+                    }
+                    finally
+                    {
+                        if (regKeyForuser != null)
+                        {
+                            regKeyForuser.Close();
+                        }
                     }
                 }
             }
@@ -307,8 +332,11 @@ namespace DCProxyFinder.Model
             {
                 // HttpWebRequest throws WebException for error status codes, so those come back as
                 // the exception's message text.
-                HttpStatusCode status = ((HttpWebResponse)httpReq.GetResponse()).StatusCode;                
-                return status.ToString();
+                using (HttpWebResponse response = (HttpWebResponse)httpReq.GetResponse())
+                {
+                    HttpStatusCode status = response.StatusCode;
+                    return status.ToString();
+                }
             }
             catch (System.Net.WebException hException)
             {
