@@ -69,7 +69,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("http_proxy", "http://auto.proxy:8080");
             ProxyDetails pd = ProxyHelper.CheckAutoGlobalProxyForRequest(server);
             Assert.Equal("auto.proxy", pd.ProxyAddress);
-            Assert.Equal(8080, pd.Prot);
+            Assert.Equal(8080, pd.Port);
 
             Environment.SetEnvironmentVariable("http_proxy", null);
             Assert.Null(ProxyHelper.CheckAutoGlobalProxyForRequest(server));
@@ -89,7 +89,7 @@ namespace Tests
                 explorer.SetProxy(enable, server);
                 ProxyDetails pd = ProxyHelper.FetchSystemProxy();
                 Assert.Equal(address, pd?.ProxyAddress);
-                Assert.Equal(port, pd?.Prot ?? 0);
+                Assert.Equal(port, pd?.Port ?? 0);
             }
         }
 
@@ -149,20 +149,20 @@ namespace Tests
             RegistryKey agent = Global_Data.r_AgentRegistry;
             string store = "/tmp/selfservicedll/" + Agent.KeyPath.Replace('\\', '_');
             File.Delete(store);
-            Global_Data.UpdateAgentProxyDetails(new ProxyDetails { ProxyAddress = "proxy.test", Prot = 3128, Username = "agent", Password = "s3cret" });
+            Global_Data.UpdateAgentProxyDetails(new ProxyDetails { ProxyAddress = "proxy.test", Port = 3128, Username = "agent", Password = "s3cret" });
             Assert.Equal("proxy.test:3128", agent.GetValue("ProxyServerName"));
             Assert.Equal("agent", agent.GetValue("ProxyUserName"));
             Assert.Equal("s3cret", File.ReadAllText(store));
 
             agent.SetValue("ProxyPassword", "old");
-            Global_Data.UpdateAgentProxyDetails(new ProxyDetails { ProxyAddress = "proxy.test", Prot = 0, Username = "", Password = "" });
+            Global_Data.UpdateAgentProxyDetails(new ProxyDetails { ProxyAddress = "proxy.test", Port = 0, Username = "", Password = "" });
             Assert.Equal("proxy.test", agent.GetValue("ProxyServerName"));
             Assert.Equal("", agent.GetValue("ProxyPassword"));
         }
 
         static ProxyDetails Proxy(TinyProxy proxy, string username, string password)
         {
-            return new ProxyDetails { ProxyAddress = "127.0.0.1", Prot = proxy.Port, Username = username, Password = password };
+            return new ProxyDetails { ProxyAddress = "127.0.0.1", Port = proxy.Port, Username = username, Password = password };
         }
     }
 }

@@ -232,7 +232,7 @@ namespace DCProxyFinder
                 selectedProxy = new ProxyDetails()
                 {
                     ProxyAddress = txt_ProxyAddress.Text.Trim(),
-                    Prot = proxyPort,
+                    Port = proxyPort,
                     Username = txt_UserName.Text.Trim(),
                     Password = txt_password.Password
                 };
@@ -329,7 +329,7 @@ namespace DCProxyFinder
                     if (systemProxy != null)
                     {
                         txt_ProxyAddress.Text = systemProxy.ProxyAddress;
-                        txt_Port.Text = systemProxy.Prot.ToString();
+                        txt_Port.Text = systemProxy.Port.ToString();
                         txt_ProxyAddress.IsEnabled = false;
                         txt_Port.IsEnabled = false;
                         txt_UserName.Text = systemProxy.Username;
@@ -372,7 +372,7 @@ namespace DCProxyFinder
                     if (autoDetectedProxy != null)
                     {
                         txt_ProxyAddress.Text = autoDetectedProxy.ProxyAddress;
-                        txt_Port.Text = autoDetectedProxy.Prot.ToString();
+                        txt_Port.Text = autoDetectedProxy.Port.ToString();
                         txt_ProxyAddress.IsEnabled = false;
                         txt_Port.IsEnabled = false;
                         txt_UserName.Text = autoDetectedProxy.Username;

@@ -137,11 +137,11 @@ namespace DCProxyFinder.Model
             if (!pd.ProxyAddress.Equals(string.Empty))
             {
                 agentProxyServerName = pd.ProxyAddress;
-                // A port of 0 or less is left off. For example, "host" with Prot 8080 becomes
-                // "host:8080", and with Prot 0 it stays "host".
-                if (pd.Prot>0)
+                // A port of 0 or less is left off. For example, "host" with Port 8080 becomes
+                // "host:8080", and with Port 0 it stays "host".
+                if (pd.Port>0)
                 {
-                    agentProxyServerName = agentProxyServerName + ":" + pd.Prot.ToString();
+                    agentProxyServerName = agentProxyServerName + ":" + pd.Port.ToString();
                 }
             }
             if (!agentProxyServerName.Equals(string.Empty))

@@ -259,12 +259,12 @@ namespace DCProxyFinder.Model
                                     pd.ProxyAddress = server_details[0];
                                     // A non-numeric port makes int.Parse throw, and the outer
                                     // catch then returns null.
-                                    pd.Prot = int.Parse(server_details[1]);
+                                    pd.Port = int.Parse(server_details[1]);
                                 }
                                 else if (server_details.Length == 1)
                                 {
                                     pd.ProxyAddress = server_details[0];
-                                    pd.Prot = default_port;
+                                    pd.Port = default_port;
                                 }
                                 // Credentials come from the current process's default network
                                 // credentials, not from the registry.
@@ -299,7 +299,7 @@ namespace DCProxyFinder.Model
             {
                 pd = new ProxyDetails();
                 pd.ProxyAddress = tmpUri.Host;
-                pd.Prot = tmpUri.Port;
+                pd.Port = tmpUri.Port;
 
                 Console.WriteLine("Proxy for {0} is {1}", resource.OriginalString, tmpUri.ToString());                
             }
@@ -322,7 +322,7 @@ namespace DCProxyFinder.Model
             WebProxy httpReqProxy = new WebProxy();
             Uri tmpUri = null;
             string proxyAddress = proxies.ProxyAddress.ToLower().Replace("http://", "").Replace("https://", "");
-            tmpUri = new Uri(@"http://" + proxyAddress + ":" + proxies.Prot.ToString());
+            tmpUri = new Uri(@"http://" + proxyAddress + ":" + proxies.Port.ToString());
             httpReqProxy.Address = tmpUri;
             // Credentials are set only when both the username and the password are non-empty.
             if (!proxies.Username.Equals(string.Empty) && !proxies.Password.Equals(string.Empty))
