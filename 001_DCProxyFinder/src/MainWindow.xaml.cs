@@ -22,7 +22,7 @@ namespace DCProxyFinder
         /// <summary>
         /// checking the rebranding status - added for rebranding feature
         /// </summary>
-        public void CheckRebradingStatus()
+        public void CheckRebrandingStatus()
         {
             // The icon stays unchanged unless the agent's Settings key holds an iconPath value.
             // Any exception while reading it leaves the path empty. isRebranded is set even when
@@ -127,7 +127,7 @@ namespace DCProxyFinder
         {
             // This runs before gv_ProxyList is read below.
             Global_Data.Initialize();
-            CheckRebradingStatus();
+            CheckRebrandingStatus();
             var screenWidth = SystemParameters.PrimaryScreenWidth;
             var screenHeight = SystemParameters.PrimaryScreenHeight;
             var windowWidth = this.Width;
@@ -166,7 +166,7 @@ namespace DCProxyFinder
             // then test connectivity. Only a result containing "ok" (any case) saves the proxy and
             // exits with code 0.
             ProxyDetails selectedProxy = null;
-            String rebootRequired = string.Empty;
+            String connectivityResult = string.Empty;
 
             if (!ValidateTextBoxes())
             {
@@ -193,7 +193,7 @@ namespace DCProxyFinder
                     AlertWindow alertWindow = new AlertWindow("If any error, the popup will reappear in few seconds.. if not, client connected successfully to the server.");
                     alertWindow.ShowDialog();
 
-                    rebootRequired = ProxyHelper.CheckConnectivity(selectedProxy);
+                    connectivityResult = ProxyHelper.CheckConnectivity(selectedProxy);
                 }
 
             }
@@ -211,7 +211,7 @@ namespace DCProxyFinder
                     this.Hide();
                     AlertWindow alertWindow = new AlertWindow("If any error, the popup will reappear in few seconds.. if not, client connected successfully to the server.");
                     alertWindow.ShowDialog();
-                    rebootRequired = ProxyHelper.CheckConnectivity(selectedProxy);
+                    connectivityResult = ProxyHelper.CheckConnectivity(selectedProxy);
 
                 }
             }
@@ -251,12 +251,12 @@ namespace DCProxyFinder
                     AlertWindow alertWindow = new AlertWindow("If any error, the popup will reappear in few seconds.. if not, client connected successfully to the server.");
                     alertWindow.ShowDialog();
 
-                    rebootRequired = ProxyHelper.CheckConnectivity(selectedProxy);
+                    connectivityResult = ProxyHelper.CheckConnectivity(selectedProxy);
                 }
             }
 
-            // If no proxy was selected, rebootRequired stays empty and is treated as a failure.
-            if (rebootRequired.ToLower().Contains("ok"))
+            // If no proxy was selected, connectivityResult stays empty and is treated as a failure.
+            if (connectivityResult.ToLower().Contains("ok"))
             {
                 if (selectedProxy != null)
                 {
@@ -269,24 +269,24 @@ namespace DCProxyFinder
                 //checking the window attempt count - exiting application after 3 tries of incorrect address
                 if (Global_Data.gv_WindowCount < 3)
                 {
-                    string lbl_ErrorMessage = string.Empty;
+                    string errorMessage = string.Empty;
                     // A "407" in the result becomes a credentials message for the inline text
                     // only. The pop-up still shows the raw result.
-                    if (rebootRequired.ToString().ToLower().Contains("407"))
+                    if (connectivityResult.ToString().ToLower().Contains("407"))
                     {
-                        lbl_ErrorMessage = "Username/Password is incorrect. Enter a valid Username/Password. Or contact your system administrator.";
+                        errorMessage = "Username/Password is incorrect. Enter a valid Username/Password. Or contact your system administrator.";
                     }
                     else
                     {
-                        lbl_ErrorMessage = rebootRequired.ToString();
+                        errorMessage = connectivityResult.ToString();
                     }
 
-                    ErrorWindow errorWindow = new ErrorWindow(rebootRequired.ToString(), 3.00);
+                    ErrorWindow errorWindow = new ErrorWindow(connectivityResult.ToString(), 3.00);
                     // The form is shown first so it sits behind the error pop-up. The inline
                     // message is set only after the pop-up closes.
                     this.Show();
                     errorWindow.ShowDialog();
-                    txt_Error_Block.Text = lbl_ErrorMessage;
+                    txt_Error_Block.Text = errorMessage;
                     txt_Error_Block.Visibility = Visibility.Visible;
                     errorGrid.Visibility = Visibility.Visible;
                     txt_Error_Block.HorizontalAlignment = HorizontalAlignment.Center;

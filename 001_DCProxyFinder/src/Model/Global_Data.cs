@@ -26,7 +26,7 @@ namespace DCProxyFinder.Model
         public static string gv_agentRegPath = string.Empty;
         public static string agent_InstalledPath { get; set; }
         public static RegistryKey r_AgentRegistry { get; set; }
-        public static RegistryKey r_ServerIInfo { get; set; }
+        public static RegistryKey r_ServerInfo { get; set; }
         public static RegistryKey r_ProxyDetector { get; set; }
         public static bool is_Wow_64 { get; set; }
 
@@ -179,14 +179,14 @@ namespace DCProxyFinder.Model
         public static void PopulateServerInfo()
         {
             server_info = new ServerInfo();
-            server_info.DCLastAccessName = r_ServerIInfo.GetValue("DCLastAccessName").ToString();
-            server_info.DCServerFlatName = r_ServerIInfo.GetValue("DCServerFlatName").ToString();
-            server_info.DCServerIPAddress = r_ServerIInfo.GetValue("DCServerIPAddress").ToString();
-            server_info.DCServerName = r_ServerIInfo.GetValue("DCServerName").ToString();
-            server_info.DCServerPort = int.Parse(r_ServerIInfo.GetValue("DCServerPort").ToString());
-            server_info.DCServerProtocol = r_ServerIInfo.GetValue("DCServerProtocol").ToString();
-            server_info.DCServerSecIPAddress = r_ServerIInfo.GetValue("DCServerSecIPAddress").ToString();
-            server_info.DCServerSecurePort = int.Parse(r_ServerIInfo.GetValue("DCServerSecurePort").ToString());
+            server_info.DCLastAccessName = r_ServerInfo.GetValue("DCLastAccessName").ToString();
+            server_info.DCServerFlatName = r_ServerInfo.GetValue("DCServerFlatName").ToString();
+            server_info.DCServerIPAddress = r_ServerInfo.GetValue("DCServerIPAddress").ToString();
+            server_info.DCServerName = r_ServerInfo.GetValue("DCServerName").ToString();
+            server_info.DCServerPort = int.Parse(r_ServerInfo.GetValue("DCServerPort").ToString());
+            server_info.DCServerProtocol = r_ServerInfo.GetValue("DCServerProtocol").ToString();
+            server_info.DCServerSecIPAddress = r_ServerInfo.GetValue("DCServerSecIPAddress").ToString();
+            server_info.DCServerSecurePort = int.Parse(r_ServerInfo.GetValue("DCServerSecurePort").ToString());
             // The match ignores case. Any protocol other than "https" uses plain http with
             // DCServerPort.
             if (server_info.DCServerProtocol.ToLower().Equals("https"))
@@ -220,7 +220,7 @@ namespace DCProxyFinder.Model
 
         /// <summary>
         /// The order matters. The registry keys must be opened first, because the localized text
-        /// needs agent_InstalledPath and PopulateServerInfo needs r_ServerIInfo. The backup runs
+        /// needs agent_InstalledPath and PopulateServerInfo needs r_ServerInfo. The backup runs
         /// before any proxy discovery.
         /// </summary>
         public static void Initialize()
@@ -246,7 +246,7 @@ namespace DCProxyFinder.Model
             if (r_AgentRegistry != null)
             {
                 agent_InstalledPath = r_AgentRegistry.GetValue("DCAgentInstallDir").ToString();
-                r_ServerIInfo = r_AgentRegistry.OpenSubKey("ServerInfo", true);
+                r_ServerInfo = r_AgentRegistry.OpenSubKey("ServerInfo", true);
                 try
                 {
                     // CreateSubKey also opens the key if it already exists. The catch retries a

@@ -63,7 +63,7 @@ namespace DCProxyFinder.Model
         [DllImport("advapi32", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern bool GetTokenInformation(IntPtr hToken,
             TOKEN_INFORMATION_CLASS tokenInfoClass, IntPtr TokenInformation,
-            int tokeInfoLength, ref int reqLength);
+            int tokenInfoLength, ref int reqLength);
 
         [DllImport("kernel32")]
         private static extern bool CloseHandle(IntPtr handle);
@@ -83,14 +83,14 @@ namespace DCProxyFinder.Model
         /// Opens the token of the process handle with query access and reads its user SID. Returns
         /// false on any failure, with SID left as zero.
         /// </summary>
-        public static bool DumpUserInfo(IntPtr pToken, out IntPtr SID)
+        public static bool DumpUserInfo(IntPtr processHandle, out IntPtr SID)
         {
             IntPtr hToken = new IntPtr();
             Boolean success = false;
             SID = new IntPtr();
             try
             {
-                if (OpenProcessToken(pToken, (int)TokenAccessLevels.Query, ref hToken))
+                if (OpenProcessToken(processHandle, (int)TokenAccessLevels.Query, ref hToken))
                 {
 
                     WindowsIdentity ident = null;
@@ -146,15 +146,15 @@ namespace DCProxyFinder.Model
         /// </summary>
         public static string ExGetProcessInfoByPID(int PID, out string SID)
         {
-            IntPtr hToken = new IntPtr();
+            IntPtr pSid = new IntPtr();
             SID = "";
             try
             {
                 Process p = Process.GetProcessById(PID);
-                if (DumpUserInfo(p.Handle, out hToken))
+                if (DumpUserInfo(p.Handle, out pSid))
                 {
-                    ConvertSidToStringSid(hToken, ref SID);
-                    Marshal.FreeHGlobal(hToken);
+                    ConvertSidToStringSid(pSid, ref SID);
+                    Marshal.FreeHGlobal(pSid);
                 }
                 return p.ProcessName;
             }
@@ -193,13 +193,13 @@ namespace DCProxyFinder.Model
                     try
                     {
                         int ProxyEnabled = 0;
-                        string prroxyEnableval = "";
+                        string proxyEnableValue = "";
                         // If the user's key or its ProxyEnable value is missing, the machine-wide
                         // Internet Settings key is used instead. CreateSubKey there creates that
                         // key if it is absent.
                         try
                         {
-                            prroxyEnableval = regKeyForuser.GetValue("ProxyEnable").ToString();
+                            proxyEnableValue = regKeyForuser.GetValue("ProxyEnable").ToString();
                         }
                         catch (Exception)
                         {
@@ -207,7 +207,7 @@ namespace DCProxyFinder.Model
                             regKeyForuser = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings");
                             try
                             {
-                                prroxyEnableval = regKeyForuser.GetValue("ProxyEnable").ToString();
+                                proxyEnableValue = regKeyForuser.GetValue("ProxyEnable").ToString();
                             }
                             catch (Exception)
                             {
@@ -215,18 +215,18 @@ namespace DCProxyFinder.Model
                             }
                         }
 
-                        if (prroxyEnableval != null)
+                        if (proxyEnableValue != null)
                         {
-                            int.TryParse(prroxyEnableval, out ProxyEnabled);
+                            int.TryParse(proxyEnableValue, out ProxyEnabled);
                         }
 
                         //if Proxy is anabled then get Proxy details                
                         if (ProxyEnabled == 1)
                         {
-                            string prroxyval = "";
+                            string proxyValue = "";
                             try
                             {
-                                prroxyval = regKeyForuser.GetValue("ProxyServer").ToString();
+                                proxyValue = regKeyForuser.GetValue("ProxyServer").ToString();
                             }
                             catch (Exception)
                             {
@@ -234,26 +234,26 @@ namespace DCProxyFinder.Model
                             }
                             // A list of proxies per protocol ("http=host:port;https=host:port")
                             // gives the one for the server's protocol, or none.
-                            if (prroxyval.Contains("="))
+                            if (proxyValue.Contains("="))
                             {
                                 string protocolEntry = Global_Data.gv_serverProtocol.Replace("://", "=");
-                                prroxyval = prroxyval.ToLower().Split(';').Where(a => a.StartsWith(protocolEntry)).Select(a => a.Substring(protocolEntry.Length)).FirstOrDefault() ?? "";
+                                proxyValue = proxyValue.ToLower().Split(';').Where(a => a.StartsWith(protocolEntry)).Select(a => a.Substring(protocolEntry.Length)).FirstOrDefault() ?? "";
                             }
-                            if (prroxyval != "")
+                            if (proxyValue != "")
                             {
                                 pd = new ProxyDetails();
                                 // The default port is 443 for values containing "https", 80
                                 // for those containing "http" and 443 otherwise.
                                 int default_port = 443;
-                                if (prroxyval.ToString().ToLower().Contains("https"))
+                                if (proxyValue.ToString().ToLower().Contains("https"))
                                 {
                                     default_port = 443;
                                 }
-                                else if (prroxyval.ToString().ToLower().Contains("http"))
+                                else if (proxyValue.ToString().ToLower().Contains("http"))
                                 {
                                     default_port = 80;
                                 }
-                                string[] server_details = prroxyval.ToString().ToLower().Replace("https://", "").Replace("http://", "").Replace("/", "").Split(':');
+                                string[] server_details = proxyValue.ToString().ToLower().Replace("https://", "").Replace("http://", "").Replace("/", "").Split(':');
                                 if (server_details.Length == 2)
                                 {
                                     pd.ProxyAddress = server_details[0];
@@ -291,8 +291,8 @@ namespace DCProxyFinder.Model
         public static ProxyDetails CheckAutoGlobalProxyForRequest(Uri resource)
         {
             ProxyDetails pd = null;
-            IWebProxy aysAutoProxy = WebRequest.GetSystemWebProxy();
-            Uri tmpUri = aysAutoProxy.GetProxy(resource);
+            IWebProxy systemWebProxy = WebRequest.GetSystemWebProxy();
+            Uri tmpUri = systemWebProxy.GetProxy(resource);
             // GetProxy returns the same Uri when no proxy applies, so a different Uri means a
             // proxy was found.
             if (tmpUri != resource)
