@@ -48,7 +48,6 @@ namespace DCProxyFinder
             var screenWidth = SystemParameters.PrimaryScreenWidth;
             var screenHeight = SystemParameters.PrimaryScreenHeight;
             var windowWidth = this.Width;
-            var windowHeight = this.Height;
             this.Left = (screenWidth / 2) - (windowWidth / 2);
             // This works out to 60 pixels from the top on any screen height. Left centres the
             // 520-wide window; on a 1920-wide screen it comes to 700.

@@ -49,7 +49,6 @@ namespace DCProxyFinder
             var screenWidth = SystemParameters.PrimaryScreenWidth;
             var screenHeight = SystemParameters.PrimaryScreenHeight;
             var windowWidth = this.Width;
-            var windowHeight = this.Height;
             this.Left = (screenWidth / 2) - (windowWidth / 2);
             // This works out to 60 pixels from the top whatever the screen height. Left centres
             // the 520-wide window, for example at 700 on a 1920-wide screen.

@@ -131,7 +131,6 @@ namespace DCProxyFinder
             var screenWidth = SystemParameters.PrimaryScreenWidth;
             var screenHeight = SystemParameters.PrimaryScreenHeight;
             var windowWidth = this.Width;
-            var windowHeight = this.Height;
             this.Left = (screenWidth / 2) - (windowWidth / 2);
             // This works out to 100 pixels from the top of the primary screen.
             this.Top = screenHeight - (screenHeight - 100);
@@ -272,16 +271,16 @@ namespace DCProxyFinder
                     string errorMessage = string.Empty;
                     // A "407" in the result becomes a credentials message for the inline text
                     // only. The pop-up still shows the raw result.
-                    if (connectivityResult.ToString().ToLower().Contains("407"))
+                    if (connectivityResult.ToLower().Contains("407"))
                     {
                         errorMessage = "Username/Password is incorrect. Enter a valid Username/Password. Or contact your system administrator.";
                     }
                     else
                     {
-                        errorMessage = connectivityResult.ToString();
+                        errorMessage = connectivityResult;
                     }
 
-                    ErrorWindow errorWindow = new ErrorWindow(connectivityResult.ToString(), 3.00);
+                    ErrorWindow errorWindow = new ErrorWindow(connectivityResult, 3.00);
                     // The form is shown first so it sits behind the error pop-up. The inline
                     // message is set only after the pop-up closes.
                     this.Show();

@@ -46,8 +46,7 @@ namespace DCProxyFinder.Model
         /// </summary>
         public static void BackupProxyDetails()
         {
-            RegistryKey backup_Registry = null;
-            backup_Registry = r_AgentRegistry.CreateSubKey("ProxyBackup");
+            RegistryKey backup_Registry = r_AgentRegistry.CreateSubKey("ProxyBackup");
             string backupCompleted = string.Empty;
             try
             {
@@ -263,10 +262,9 @@ namespace DCProxyFinder.Model
             gv_ProxyList = new Dictionary<string, ProxyDetails>();
             PopulateServerInfo();
             BackupProxyDetails();
-            ProxyDetails pd = null;            
             // The auto-detected proxy is checked first, then the user's system proxy. Each one is
             // stored under its own key ("auto", "system") only when found.
-            pd = ProxyHelper.CheckAutoGlobalProxyForRequest(new Uri(gv_DCUrl));
+            ProxyDetails pd = ProxyHelper.CheckAutoGlobalProxyForRequest(new Uri(gv_DCUrl));
             if (pd!=null)
             {
                gv_ProxyList.Add("auto", pd);

@@ -25,7 +25,7 @@ namespace DCProxyFinder.Model
             // separator.
             i18DataPath = Global_Data.agent_InstalledPath + @"data";
             System.Globalization.CultureInfo ci = System.Globalization.CultureInfo.InstalledUICulture;            
-            i18FilePath = string.Format( @"{0}\AgentApplicationResources_{1}.properties" , i18DataPath, ci.Name.ToString());
+            i18FilePath = string.Format( @"{0}\AgentApplicationResources_{1}.properties" , i18DataPath, ci.Name);
             if (!File.Exists(i18FilePath))
             {
                 i18FilePath = string.Format( @"{0}\AgentApplicationResources.properties", i18DataPath);

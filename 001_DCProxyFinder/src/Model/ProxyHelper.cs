@@ -93,8 +93,7 @@ namespace DCProxyFinder.Model
                 if (OpenProcessToken(processHandle, (int)TokenAccessLevels.Query, ref hToken))
                 {
 
-                    WindowsIdentity ident = null;
-                    ident = new WindowsIdentity(hToken);
+                    WindowsIdentity ident = new WindowsIdentity(hToken);
                     success = ProcessTokenToSid(hToken, out SID);
                     ident.Dispose();
                     CloseHandle(hToken);
@@ -184,7 +183,7 @@ namespace DCProxyFinder.Model
                     try
                     {
                         //HKEY_USERS\<SID of logged-on user>\Software\Microsoft\Windows\CurrentVersion\Internet Settings        
-                        regKeyForuser = Registry.Users.OpenSubKey(string.Format(@"{0}\{1}", SID, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings")); ;
+                        regKeyForuser = Registry.Users.OpenSubKey(string.Format(@"{0}\{1}", SID, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings"));
                     }
                     catch (Exception)
                     {
@@ -245,15 +244,15 @@ namespace DCProxyFinder.Model
                                 // The default port is 443 for values containing "https", 80
                                 // for those containing "http" and 443 otherwise.
                                 int default_port = 443;
-                                if (proxyValue.ToString().ToLower().Contains("https"))
+                                if (proxyValue.ToLower().Contains("https"))
                                 {
                                     default_port = 443;
                                 }
-                                else if (proxyValue.ToString().ToLower().Contains("http"))
+                                else if (proxyValue.ToLower().Contains("http"))
                                 {
                                     default_port = 80;
                                 }
-                                string[] server_details = proxyValue.ToString().ToLower().Replace("https://", "").Replace("http://", "").Replace("/", "").Split(':');
+                                string[] server_details = proxyValue.ToLower().Replace("https://", "").Replace("http://", "").Replace("/", "").Split(':');
                                 if (server_details.Length == 2)
                                 {
                                     pd.ProxyAddress = server_details[0];
@@ -320,13 +319,12 @@ namespace DCProxyFinder.Model
                 httpReq = (HttpWebRequest)System.Net.WebRequest.Create(Global_Data.gv_DCUrl);
 
             WebProxy httpReqProxy = new WebProxy();
-            Uri tmpUri = null;
             string proxyAddress = proxies.ProxyAddress.ToLower().Replace("http://", "").Replace("https://", "");
-            tmpUri = new Uri(@"http://" + proxyAddress + ":" + proxies.Port.ToString());
+            Uri tmpUri = new Uri(@"http://" + proxyAddress + ":" + proxies.Port.ToString());
             httpReqProxy.Address = tmpUri;
             // Credentials are set only when both the username and the password are non-empty.
             if (!proxies.Username.Equals(string.Empty) && !proxies.Password.Equals(string.Empty))
-                httpReqProxy.Credentials = new System.Net.NetworkCredential(proxies.Username.ToString(), proxies.Password.ToString());           
+                httpReqProxy.Credentials = new System.Net.NetworkCredential(proxies.Username, proxies.Password);           
             httpReq.Proxy = httpReqProxy;
             try
             {
@@ -334,8 +332,7 @@ namespace DCProxyFinder.Model
                 // the exception's message text.
                 using (HttpWebResponse response = (HttpWebResponse)httpReq.GetResponse())
                 {
-                    HttpStatusCode status = response.StatusCode;
-                    return status.ToString();
+                    return response.StatusCode.ToString();
                 }
             }
             catch (System.Net.WebException hException)
