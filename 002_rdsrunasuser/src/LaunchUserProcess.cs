@@ -124,9 +124,9 @@ namespace rdsrunasuser
           }
         pSysCmd.StartInfo.FileName = targetCmd;
         String[] SplitPatternPath = cmd.Split('\\');
-        foreach (string cwd in SplitPatternPath)
+        foreach (string pathPart in SplitPatternPath)
         {
-        newArgs = cwd;
+        newArgs = pathPart;
         if (newArgs.Equals(QL_SAGERUN))
         {
           newArgs = QL_SAGERUN_CMD;
