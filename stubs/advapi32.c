@@ -69,8 +69,9 @@ int GetLengthSid(SID *pSid)
 
 int CopySid(int nDestinationSidLength, SID *pDestinationSid, SID *pSourceSid)
 {
-    if (nDestinationSidLength < GetLengthSid(pSourceSid))
+    int length = GetLengthSid(pSourceSid);
+    if (nDestinationSidLength < length)
         return 0;
-    memcpy(pDestinationSid, pSourceSid, GetLengthSid(pSourceSid));
+    memcpy(pDestinationSid, pSourceSid, length);
     return 1;
 }
